@@ -25,9 +25,11 @@ static class Game
   }
 
   // The lines of started.log in folder, waiting up to 10 s for more than skip of them.
-  public static string[] Started(string folder, int skip = -1)
+  public static string[] Started(string folder, int skip = -1) => Lines(Path.Combine(folder, "started.log"), skip);
+
+  // The lines of the log file, waiting up to 10 s for more than skip of them.
+  public static string[] Lines(string log, int skip = -1)
   {
-    string log = Path.Combine(folder, "started.log");
     for (int i = 0; i < 100; i++)
     {
       var lines = File.Exists(log) ? File.ReadAllLines(log) : new string[0];

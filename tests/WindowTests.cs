@@ -25,11 +25,10 @@ public class WindowTests : IDisposable
     var play = form.Controls.OfType<Button>().Single(b => b.Text.StartsWith("GRAJ"));
     var status = (Label)typeof(Launcher).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-    string browsed = File.Exists(Browsed) ? File.ReadAllText(Browsed) : "";
+    int browsed = Game.Lines(Browsed).Length;
     var link = form.Controls.OfType<LinkLabel>().Single();
     typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-    for (int i = 0; i < 100 && (!File.Exists(Browsed) || File.ReadAllText(Browsed) == browsed); i++) System.Threading.Thread.Sleep(100);
-    Assert.Equal(browsed + "https://game.example\n", File.ReadAllText(Browsed));
+    Assert.Equal(new[] { "https://game.example" }, Game.Lines(Browsed, browsed).Skip(browsed));
 
     play.PerformClick();
     Assert.Equal("Nie znaleziono klienta EvviRex.exe w folderze launchera.", status.Text);
