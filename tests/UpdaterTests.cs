@@ -52,6 +52,7 @@ public class UpdaterTests : IDisposable
     Assert.Equal("nowy", Read("a.txt"));
     Assert.Equal("drugi", Read("dane/b.txt"));
     Assert.Equal("1.1", Read("launcher-version.txt"));
+    Assert.Empty(Directory.GetDirectories(Path.Combine(Root, ".update")));
 
     var written = File.GetLastWriteTimeUtc(Path.Combine(Root, "a.txt"));
     Assert.Equal("Klient jest aktualny. Wersja 1.1", Update());
@@ -91,5 +92,6 @@ public class UpdaterTests : IDisposable
     Assert.ThrowsAny<Exception>(() => Update());
     Assert.Equal("stary", Read("a.txt"));
     Assert.False(File.Exists(Path.Combine(Root, "launcher-version.txt")));
+    Assert.Empty(Directory.GetDirectories(Path.Combine(Root, ".update")));
   }
 }

@@ -51,7 +51,10 @@ internal class Updater {
     }
     // Throws on the first running game process found; the process is disposed first.
     foreach(var p in Process.GetProcessesByName("EvviRex")){p.Dispose();throw new Exception("Zamknij grę przed aktualizacją.");}
-    var tmp=Path.Combine(Root,".update",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(tmp);var zipPath=Path.Combine(tmp,"client.zip");
+    var tmp=Path.Combine(Root,".update",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(tmp);var zipPath=Path.Combine(tmp,"client.zip");bool restored=true;
+    // The run's folder with the archive, its unpacked copy and the backups is deleted when the run ends,
+    // unless a rollback failed and the backups are still needed.
+    try{
     status("Pobieranie aktualizacji. Nie zamykaj launchera…");CheckUrl(m.archive);using(var wc=new WebClient()){wc.DownloadFile(m.archive,zipPath);}
     // The archive size and SHA-256 are compared with the signed manifest before the zip is opened,
     // so an unverified package is never unpacked.
@@ -91,10 +94,11 @@ internal class Updater {
     }catch{
       // Restores in reverse order: backed-up files get their old content back, and files that did
       // not exist before are deleted.
-      for(int i=installed.Count-1;i>=0;i--){string key=installed[i],target=Safe(key);if(backedUp.Contains(key))File.Copy(Path.Combine(backup,key),target,true);else if(File.Exists(target))File.Delete(target);}
+      restored=false;for(int i=installed.Count-1;i>=0;i--){string key=installed[i],target=Safe(key);if(backedUp.Contains(key))File.Copy(Path.Combine(backup,key),target,true);else if(File.Exists(target))File.Delete(target);}restored=true;
       throw;
     }
     return "Zainstalowano wersję "+m.version+". Możesz rozpocząć grę.";
+    }finally{if(restored)Directory.Delete(tmp,true);}
   }
 }
 internal class Launcher:Form {
