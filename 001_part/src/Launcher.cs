@@ -37,7 +37,7 @@ internal class Updater {
     // The signature is checked over the raw downloaded bytes before any parsing, so nothing from
     // the manifest is used unless the signature verifies against the local public key.
     using(var rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;rsa.FromXmlString(File.ReadAllText(keyPath));if(!rsa.VerifyData(manifestBytes,CryptoConfig.MapNameToOID("SHA256"),signature))throw new Exception("Podpis aktualizacji jest nieprawidłowy. Pliki pozostały bez zmian.");}
-    var serializer=new JavaScriptSerializer();var m=serializer.Deserialize<Manifest>(System.Text.Encoding.UTF8.GetString(manifestBytes));
+    var m=new JavaScriptSerializer().Deserialize<Manifest>(System.Text.Encoding.UTF8.GetString(manifestBytes));
     if(m==null||m.files==null||m.files.Count==0||m.files.Count>100000||m.bytes<=0||m.bytes>4000000000)throw new Exception("Nieprawidłowy manifest.");
     // Every manifest path must pass Safe and must not be Protected before anything is downloaded,
     // so one bad key rejects the whole update.
